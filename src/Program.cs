@@ -920,10 +920,10 @@ namespace UninstallHPSA
                 LogMessage("End session");
                 LogMessage(dashesLine);
                 // Test if SoftPaq download folder exists. 
-                if (Directory.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "system.sav\\logs"))
+                if (Directory.Exists(Environment.ExpandEnvironmentVariables("%SystemDrive%") + "\\system.sav\\logs"))
                 {
                     // Copy the log to the SoftPaq download directory on the system partition. 
-                    File.Copy(Path.GetTempPath() + UninstallLogFileName, Path.GetPathRoot(Environment.SystemDirectory) + "system.sav\\logs\\" + UninstallLogFileName, true);
+                    File.Copy(Path.GetTempPath() + UninstallLogFileName, Environment.ExpandEnvironmentVariables("%SystemDrive%") + "\\system.sav\\logs\\" + UninstallLogFileName, true);
                 }
                 // remove HPSA register
                 RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"Software\" + UninstallSettings.str64RegPath + "MellaDor");
