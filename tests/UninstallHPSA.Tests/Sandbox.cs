@@ -121,6 +121,27 @@ namespace UninstallHPSA.Tests
             }
         }
 
+        // presses keys in the window with that title until the uninstaller ends: Return answers Yes
+        public int RunAnsweringDialog(string arguments, string title, string keys)
+        {
+            using (Process process = Start(arguments))
+            {
+                for (int i = 0; i < 240 && !process.WaitForExit(500); i++)
+                {
+                    ProcessStartInfo search = new ProcessStartInfo("xdotool", "search --name \"" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+                    using (Process xdotool = Process.Start(search))
+                    {
+                        foreach (string window in xdotool.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            Process.Start("xdotool", "key --window " + window + " " + keys).WaitForExit();
+                        }
+                    }
+                }
+                Assert.True(process.HasExited, "the uninstaller did not end");
+                return process.ExitCode;
+            }
+        }
+
         public void Dispose()
         {
             Directory.Delete(Root, true);
