@@ -26,11 +26,12 @@ namespace HP.SupportFramework.Common.Utilities
             {
                 return;
             }
-            foreach (string file in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+            DirectoryInfo folder = new DirectoryInfo(path);
+            foreach (FileSystemInfo entry in folder.GetFileSystemInfos("*", SearchOption.AllDirectories))
             {
-                File.SetAttributes(file, FileAttributes.Normal);
+                entry.Attributes = FileAttributes.Normal;
             }
-            Directory.Delete(path, true);
+            folder.Delete(true);
         }
 
         public static void DeleteFilesWithPattern(string folder, string pattern)

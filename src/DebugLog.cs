@@ -17,7 +17,7 @@ namespace InstallHPSA
         {
             try
             {
-                File.AppendAllText(Path.GetTempPath() + "HPSA_Uninstall_Debug.txt", DateTime.Now + ": " + message + Environment.NewLine);
+                File.AppendAllText(Path.GetTempPath() + "UninstallHPSA_Debug.txt", DateTime.Now + ": " + message + Environment.NewLine);
             }
             catch (Exception)
             {

@@ -87,19 +87,28 @@ namespace UninstallHPSA
             int currentId = Process.GetCurrentProcess().Id;
             foreach (Process process in Process.GetProcesses())
             {
+                string fileName;
                 try
                 {
-                    if (process.Id == currentId || !process.MainModule.FileName.StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase))
-                    {
-                        continue;
-                    }
-                    Program.LogMessage("killing the process " + process.MainModule.FileName);
-                    process.Kill();
-                    process.WaitForExit(5000);
+                    fileName = process.MainModule.FileName;
                 }
                 catch (Exception)
                 {
                     // a process that can't be read belongs to another user or has ended
+                    continue;
+                }
+                if (process.Id != currentId && fileName.StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase))
+                {
+                    try
+                    {
+                        Program.LogMessage("killing the process " + fileName);
+                        process.Kill();
+                        process.WaitForExit(5000);
+                    }
+                    catch (Exception ex)
+                    {
+                        Program.LogMessage("exception killing the process " + fileName + ": " + ex.Message);
+                    }
                 }
             }
         }
