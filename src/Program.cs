@@ -888,10 +888,7 @@ namespace UninstallHPSA
                     {
                         var productKey = productsKeys[i];
                         RegistryKey subKey = installerProductsKey.OpenSubKey(productKey).OpenSubKey("SourceList");
-                        // A SourceList without a PackageName value makes ToString throw on null.
-                        // That exception is caught by Main's outer catch, which makes Main return
-                        // 1.
-                        if (subKey != null && subKey.GetValue("PackageName").ToString() == "HP Support Assistant.msi")
+                        if (subKey != null && Convert.ToString(subKey.GetValue("PackageName")) == "HP Support Assistant.msi")
                         {
                             installerProductsKey.DeleteSubKeyTree(productKey);
                             InstallHPSA.DebugLog.LogDebugMessage("*************delete registry key: " + productKey, InstallHPSA.DebugLog.IndentType.None);
@@ -1283,9 +1280,9 @@ namespace UninstallHPSA
             }
 
 
-            // Batch has no sleep command, so one ping with a timeout serves as the pause between
-            // delete attempts.
-            string PingString = @"ping 1.1.1.1 -n 1 -w 1000" + "\r\n";
+            // Batch has no sleep command, so two pings of this machine, sent a second apart,
+            // serve as the pause between delete attempts.
+            string PingString = @"ping 127.0.0.1 -n 2" + "\r\n";
 
             // GetTempFileName creates an empty file. That file is deleted and ".bat" is appended
             // to its name, so the script gets a unique name that cmd will run.
@@ -1481,8 +1478,8 @@ namespace UninstallHPSA
                     }
                 }
 
-                // Delete the hpsa key under HKEY_USERS
-                if (!isUpgrade)
+                // Delete the hpsa key under HKEY_USERS, unless the warranty key is kept above
+                if (!isUpgrade && !keepPreferences)
                 {
                     RegistryKey UsersKey = Registry.Users;
                     if (UsersKey != null)
@@ -2266,7 +2263,7 @@ namespace UninstallHPSA
             //copy all the values
             foreach (string valueName in sourceKey.GetValueNames())
             {
-                object objValue = sourceKey.GetValue(valueName);
+                object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                 destinationKey.SetValue(valueName, objValue, valKind);
             }

@@ -33,6 +33,7 @@ namespace UninstallHPSA.Tests
             sandbox.SetValue(ElevationPolicy + "{B}", "AppName", "HPSF.exe");
             sandbox.SetValue(@"ClassesRoot\Installer\Products\ABC\SourceList", "PackageName", "HP Support Assistant.msi");
             sandbox.SetValue(@"ClassesRoot\Installer\Products\DEF\SourceList", "PackageName", "Other.msi");
+            sandbox.SetValue(@"ClassesRoot\Installer\Products\AAA\SourceList", "LastUsedSource", "n;1;C:\\");
             sandbox.SetValue(Windows + @"Uninstall\{HC}", "DisplayName", "HP Health Check");
             sandbox.SetValue(Windows + @"Uninstall\{SI}", "DisplayName", "HP System Information");
             sandbox.SetValue(Windows + @"Uninstall\{BC}", "DisplayName", "HP Battery Check");
@@ -77,7 +78,8 @@ namespace UninstallHPSA.Tests
                 {
                     Assert.False(sandbox.KeyExists(Sandbox.HKLM + key), key);
                 }
-                Assert.False(sandbox.KeyExists(UserHPSF));
+                // preferences were kept, so the user's warranty key stays
+                Assert.True(sandbox.KeyExists(UserHPSF + @"\Warranty"));
                 Assert.Equal("0", sandbox.GetValue(Sandbox.HKLM + "HP Software Update", "never"));
                 Assert.Equal("7", sandbox.GetValue(Sandbox.HKLM + "HP Software Update", "NDays"));
                 Assert.Equal("0", sandbox.GetValue(Sandbox.HKLM + "HP Software Update", "Notify"));
@@ -87,6 +89,7 @@ namespace UninstallHPSA.Tests
                 Assert.True(sandbox.KeyExists(ElevationPolicy + "{B}"));
                 Assert.False(sandbox.KeyExists(@"ClassesRoot\Installer\Products\ABC"));
                 Assert.True(sandbox.KeyExists(@"ClassesRoot\Installer\Products\DEF"));
+                Assert.True(sandbox.KeyExists(@"ClassesRoot\Installer\Products\AAA"));
                 Assert.Null(sandbox.GetValue(Windows + "RunOnce", "HPSA"));
                 Assert.NotNull(sandbox.GetValue(Windows + "RunOnce", "Other"));
                 Assert.Null(sandbox.GetValue(Windows + "Run", "HPSFMessenger"));
